@@ -444,7 +444,7 @@ namespace VMDebugHelperVSIX2017
             IVsShell info = (ServiceProvider.GetService(typeof(SVsShell)) as IVsShell) ?? throw new ArgumentNullException(nameof(package));
 
             object install_dir;
-            if (ErrorHandler.Succeeded(info.GetProperty((int)__VSSPROPID2.VSSPROPID_InstallDirectory, out install_dir)))
+            if (ErrorHandler.Succeeded(info.GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out install_dir)))
             {
                 // The monitor folder is chosen by platform name: "Win32" maps to x86, and every
                 // other platform maps to x64.

@@ -505,7 +505,7 @@ namespace VMDebugHelperVSIX2017
             info.GetProperty(-9000, out platform);
             // The install directory's grandparent is used, and the collector folder sits under its
             // Team Tools directory. monitorPath stays null if the property call fails.
-            if (ErrorHandler.Succeeded(info.GetProperty((int)__VSSPROPID2.VSSPROPID_InstallDirectory, out dir)))
+            if (ErrorHandler.Succeeded(info.GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out dir)))
             {
                 DirectoryInfo di = new DirectoryInfo((dir as string));
                 var gg = di.Parent.Parent;
