@@ -182,8 +182,7 @@ int StartProcess(int idx, const uint16_t *appPath, const uint16_t *appArgs, cons
         path = full;
     }
 
-    char *argLine = strdup(args ? args : "");
-    char **argv = splitArgs(path, argLine);
+    char **argv = splitArgs(path, args);
     posix_spawn_file_actions_t actions;
     posix_spawn_file_actions_init(&actions);
     if (workDir && *workDir)
@@ -206,7 +205,7 @@ int StartProcess(int idx, const uint16_t *appPath, const uint16_t *appArgs, cons
 
     uint16_t *vmPath = toUtf16(path), *vmWorkDir = toUtf16(workDir);
     cb(vmPath, appArgs, vmWorkDir, appEnv, (int)pid);
-    free(vmPath), free(vmWorkDir), free(envp), free(argv), free(argLine);
+    free(vmPath), free(vmWorkDir), free(envp), free(argv);
     free(path), free(workDir), free(args), free(env);
     return 0;
 }
