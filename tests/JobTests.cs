@@ -21,9 +21,10 @@ namespace VMDebugHelperVSIX2017.Tests
 
         /// <summary>
         /// Writes the startup project's settings (extra lines override the defaults), the VM list,
-        /// the project's program and, unless left out, the sample's collector; starts the host.
+        /// the project's program and, unless left out, the sample's collector; starts the host,
+        /// types the commands, closes the input and returns all that the host printed.
         /// </summary>
-        private Process Start(string extraSettings = "", string vms = TwoVms, bool collector = true, string hostFolder = null, [CallerFilePath] string source = "")
+        private string Run(string commands, string extraSettings = "", string vms = TwoVms, bool collector = true, string hostFolder = null, [CallerFilePath] string source = "")
         {
             Directory.CreateDirectory(Path.Combine(folder, "project"));
             File.WriteAllText(Path.Combine(folder, "settings.txt"), "Version=17.0\nSolution=$(SettingsDir)Test.sln\nProject=Test\n" +
@@ -49,19 +50,7 @@ namespace VMDebugHelperVSIX2017.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["VMDEBUGHELPER_VMS"] = Path.Combine(folder, "vms.txt");
-            return Process.Start(start);
-        }
-
-        /// <summary>
-        /// Types the commands, closes the input and returns all that the host printed.
-        /// </summary>
-        private string Run(string commands, string extraSettings = "", string vms = TwoVms, bool collector = true, string hostFolder = null)
-        {
-            return Finish(Start(extraSettings, vms, collector, hostFolder), commands);
-        }
-
-        private static string Finish(Process host, string commands)
-        {
+            var host = Process.Start(start);
             host.StandardInput.Write(commands.Replace(";", "\n") + "\n");
             host.StandardInput.Close();
             string output = host.StandardOutput.ReadToEnd();
