@@ -63,9 +63,18 @@ namespace VMDebugHelperVSIX2017.Tests
             Directory.Delete(folder, true);
         }
 
-        private static string Menu(string output, string title)
+        /// <summary>
+        /// Drops the lines of the collector and of the app that it starts: they share the host's
+        /// output and come when they come, even inside a menu.
+        /// </summary>
+        private static string HostLines(string output)
         {
-            return Regex.Match(output, title + "\n((  .*\n)*)").Groups[1].Value;
+            return Regex.Replace(output, "^(app ran|collector):.*\n", "", RegexOptions.Multiline);
+        }
+
+        private static string Menu(string output, string title, int index = 0)
+        {
+            return Regex.Matches(HostLines(output), title + "\n((  .*\n)*)")[index].Groups[1].Value;
         }
 
         [Fact]
@@ -114,8 +123,8 @@ namespace VMDebugHelperVSIX2017.Tests
         {
             string output = Run("menus;click 0x1144;menus");
 
-            var menus = Regex.Matches(output, "Profile in VM\n((  .*\n)*)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-            Assert.Equal(new[] { "  0x1144 Dev Box (enabled)\n  0x1145 Old Box (disabled)\n", "  0x1144 Stop Profiling (enabled)\n" }, menus);
+            Assert.Equal("  0x1144 Dev Box (enabled)\n  0x1145 Old Box (disabled)\n", Menu(output, "Profile in VM"));
+            Assert.Equal("  0x1144 Stop Profiling (enabled)\n", Menu(output, "Profile in VM", 1));
         }
 
         [Fact]
@@ -126,7 +135,7 @@ namespace VMDebugHelperVSIX2017.Tests
             Assert.Contains("Preparing '" + folder + "/project/app.sh' at '127.0.0.1'\n", output);
             Assert.Matches("Process '" + Regex.Escape(folder + "/vs/Team Tools/DiagnosticsHub/Collector/VSDiagnostics.exe") + "' with args 'start 100 /launch:\"" +
                 Regex.Escape(folder + "/project/app.sh") + "\" /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll' started with process id '[1-9][0-9]*'\n" +
-                "Select 'Stop Profiling' in the menu to analyze data.\n", output);
+                "Select 'Stop Profiling' in the menu to analyze data.\n", HostLines(output));
             Assert.Contains("app ran:  (APP_NAME=Test)", output);
         }
 
