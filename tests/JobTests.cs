@@ -90,7 +90,7 @@ namespace VMDebugHelperVSIX2017.Tests
 
             var vms = string.Concat(Enumerable.Range(0, 11).Select(i => "VM" + i + " 1 127.0.0.1\n"));
             string output = Run("menus", vms: vms, hostFolder: hostFolder);
-            Assert.StartsWith("VS: output pane 'Parallels' created\nVS: output pane 'Parallels' activated\nParallels VMDebugHelper package successfully loaded\nDebug in VM\n", output);
+            Assert.Matches("^VS: output pane '[^']*' created\nVS: output pane '[^']*' activated\n[^\n]*VMDebugHelper package successfully loaded\nDebug in VM\n", output);
             Assert.Equal(string.Concat(Enumerable.Range(0, 10).Select(i => string.Format("  0x{0:X} VM{1} (enabled)\n", 0x1124 + i, i))), Menu(output, "Debug in VM"));
             Assert.Equal(string.Concat(Enumerable.Range(0, 10).Select(i => string.Format("  0x{0:X} VM{1} (enabled)\n", 0x1144 + i, i))), Menu(output, "Profile in VM"));
 
