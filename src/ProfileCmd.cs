@@ -308,7 +308,7 @@ namespace VMDebugHelperVSIX2017
                     if (processId != 0)
                     {
                         //--файла может не быть, если ошибка при анализе скорее всего
-                        var file = resolveParams().Value.appWorkDir + "diagsession.diagsession";
+                        var file = resolveParams().Value.appWorkDir.TrimEnd('\\') + "\\diagsession.diagsession";
                         VMDebugHelperPackageAsync.outputString("Loading diagnostic data from {0}", file);
                         int i = 0;
                         // Opening the file is retried up to 10 times, 1 second apart, because it

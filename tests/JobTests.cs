@@ -148,6 +148,9 @@ namespace VMDebugHelperVSIX2017.Tests
             Assert.Contains("VS: opened " + folder + "/project\\diagsession.diagsession\n", output);
             Assert.True(File.Exists(folder + "/project/diagsession.diagsession"));
             Assert.Equal("  0x1144 Dev Box (enabled)\n  0x1145 Old Box (disabled)\n", Menu(output, "Profile in VM"));
+
+            output = Run("click 0x1144;click 0x1144", "WorkingDirectory=$(SettingsDir)project\n");
+            Assert.Contains("VS: opened " + folder + "/project\\diagsession.diagsession\n", output);
         }
 
         [Fact]
