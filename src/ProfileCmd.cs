@@ -279,11 +279,11 @@ namespace VMDebugHelperVSIX2017
 
         private string buildProfileStartArgs(DebugParams dp)
         {
-                // The format gives, for example, start 100 /launch:"<appPath>" /loadAgent:…, where
-                // 100 is sessionId.
+                // The format gives, for example, start 100 /launch:"<appPath>" /launchArgs:"<appArgs>"
+                // /loadAgent:…, where 100 is sessionId; /launchArgs is left out when there are none.
                 return (string.Format(
-                "start {0} /launch:\"{1}\" /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll"
-                    , sessionId, dp.appPath)
+                "start {0} /launch:\"{1}\"{2} /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll"
+                    , sessionId, dp.appPath, string.IsNullOrEmpty(dp.appArgs) ? "" : " /launchArgs:\"" + dp.appArgs.Replace("\"", "\\\"") + "\"")
                 );
         }
 

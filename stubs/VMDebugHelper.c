@@ -137,7 +137,7 @@ int StartDebug(int idx, const uint16_t *appPath, const uint16_t *appArgs, const 
     return 0;
 }
 
-/* Splits a command line at spaces outside double quotes, dropping the quotes. */
+/* Splits a command line at spaces outside double quotes, dropping the quotes; \" stands for a quote. */
 static char **splitArgs(char *path, char *args)
 {
     char **argv = calloc(strlen(args ? args : "") + 2, sizeof *argv);
@@ -151,7 +151,9 @@ static char **splitArgs(char *path, char *args)
             break;
         argv[argc++] = out;
         for (; *in && (quoted || *in != ' '); in++)
-            if (*in == '"')
+            if (*in == '\\' && in[1] == '"')
+                *out++ = *++in;
+            else if (*in == '"')
                 quoted = !quoted;
             else
                 *out++ = *in;

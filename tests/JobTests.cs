@@ -134,9 +134,9 @@ namespace VMDebugHelperVSIX2017.Tests
 
             Assert.Contains("Preparing '" + folder + "/project/app.sh' at '127.0.0.1'\n", output);
             Assert.Matches("Process '" + Regex.Escape(folder + "/vs/Team Tools/DiagnosticsHub/Collector/VSDiagnostics.exe") + "' with args 'start 100 /launch:\"" +
-                Regex.Escape(folder + "/project/app.sh") + "\" /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll' started with process id '[1-9][0-9]*'\n" +
+                Regex.Escape(folder + "/project/app.sh") + "\" /launchArgs:\"one \\\\\"two words\\\\\"\" /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll' started with process id '[1-9][0-9]*'\n" +
                 "Select 'Stop Profiling' in the menu to analyze data.\n", HostLines(output));
-            Assert.Contains("app ran:  (APP_NAME=Test)", output);
+            Assert.Contains("app ran: one two words (APP_NAME=Test)", output);
         }
 
         [Fact]
