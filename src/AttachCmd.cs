@@ -218,13 +218,16 @@ namespace VMDebugHelperVSIX2017
             }
             catch (COMException e)
             {
-                VMDebugHelperPackageAsync.outputString("Exception : " + e.Message);
+                VMDebugHelperPackageAsync.outputString("Exception : {0}", e.Message);
                 return e.HResult;
             }
             finally
             {
                 if (pDebugInfo != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure(pDebugInfo, typeof(VsDebugTargetInfo2));
                     Marshal.FreeCoTaskMem(pDebugInfo);
+                }
             }
 
             return VSConstants.S_OK;

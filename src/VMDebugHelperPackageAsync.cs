@@ -56,7 +56,7 @@ namespace VMDebugHelperVSIX2017
             }
             catch (Exception e)
             {
-                outputString(e.ToString());
+                outputString("{0}", e.ToString());
             }
         }
 
