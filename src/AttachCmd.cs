@@ -254,9 +254,16 @@ namespace VMDebugHelperVSIX2017
         {
             ThreadHelper.ThrowIfNotOnUIThread();
 
-            // .Value throws InvalidOperationException when resolveParams returns null, for example
-            // when there is no startup project or it is not found among the DTE projects.
-            var dp = resolveParams().Value;
+            // resolveParams returns null, for example, when there is no startup project or it is
+            // not found among the DTE projects.
+            DebugParams? resolved = resolveParams();
+            if (!resolved.HasValue)
+            {
+                VMDebugHelperPackageAsync.outputString("No startup project found");
+                return;
+            }
+
+            var dp = resolved.Value;
 
             // A missing executable only produces a warning. Preparation still goes ahead, because
             // the path may be valid only inside the VM.

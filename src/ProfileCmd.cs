@@ -206,8 +206,14 @@ namespace VMDebugHelperVSIX2017
                 return;
             }
 
-            // .Value throws when no startup project is resolved.
-            dp = resolveParams().Value;
+            DebugParams? resolved = resolveParams();
+            if (!resolved.HasValue)
+            {
+                VMDebugHelperPackageAsync.outputString("No startup project found");
+                return;
+            }
+
+            dp = resolved.Value;
 
             if (!File.Exists(dp.appPath))
             {
@@ -308,7 +314,14 @@ namespace VMDebugHelperVSIX2017
                     if (processId != 0)
                     {
                         //--файла может не быть, если ошибка при анализе скорее всего
-                        var file = resolveParams().Value.appWorkDir.TrimEnd('\\') + "\\diagsession.diagsession";
+                        DebugParams? resolved = resolveParams();
+                        if (!resolved.HasValue)
+                        {
+                            VMDebugHelperPackageAsync.outputString("No startup project found");
+                            return;
+                        }
+
+                        var file = resolved.Value.appWorkDir.TrimEnd('\\') + "\\diagsession.diagsession";
                         VMDebugHelperPackageAsync.outputString("Loading diagnostic data from {0}", file);
                         int i = 0;
                         // Opening the file is retried up to 10 times, 1 second apart, because it
