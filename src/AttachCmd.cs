@@ -76,7 +76,7 @@ namespace VMDebugHelperVSIX2017
 
             // Every slot shares the same Execute and BeforeQueryStatus handlers. The slot is told
             // apart later by its CommandID.
-            Func<int, MenuCommand> makeMemuCommand = (int id) =>
+            Func<int, MenuCommand> makeMenuCommand = (int id) =>
             {
                 var menuCommandID = new CommandID(AttachCmd.CommandSet, id);
                 var menuItem = new OleMenuCommand(this.Execute, menuCommandID);
@@ -86,16 +86,16 @@ namespace VMDebugHelperVSIX2017
 
             // Ten fixed slots mean at most ten running VMs can be listed. Slots past the VM count
             // are hidden in BeforeQueryStatus.
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM0));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM1));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM2));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM3));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM4));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM5));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM6));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM7));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM8));
-            commandService.AddCommand(makeMemuCommand(cmdidStartDbgInVM9));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM0));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM1));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM2));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM3));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM4));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM5));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM6));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM7));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM8));
+            commandService.AddCommand(makeMenuCommand(cmdidStartDbgInVM9));
         }
 
         /// <summary>

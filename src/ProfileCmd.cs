@@ -87,7 +87,7 @@ namespace VMDebugHelperVSIX2017
             this.package = package ?? throw new ArgumentNullException(nameof(package));
             commandService = commandService ?? throw new ArgumentNullException(nameof(commandService));
 
-            Func<int, MenuCommand> makeMemuCommand = (int id) =>
+            Func<int, MenuCommand> makeMenuCommand = (int id) =>
             {
                 var menuCommandID = new CommandID(ProfileCmd.CommandSet, id);
                 var menuItem = new OleMenuCommand(this.Execute, menuCommandID);
@@ -95,16 +95,16 @@ namespace VMDebugHelperVSIX2017
                 return menuItem;
             };
 
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM0));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM1));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM2));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM3));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM4));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM5));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM6));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM7));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM8));
-            commandService.AddCommand(makeMemuCommand(cmdidStartProfileInVM9));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM0));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM1));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM2));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM3));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM4));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM5));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM6));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM7));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM8));
+            commandService.AddCommand(makeMenuCommand(cmdidStartProfileInVM9));
         }
 
         /// <summary>
