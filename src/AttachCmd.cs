@@ -440,7 +440,7 @@ namespace VMDebugHelperVSIX2017
             ThreadHelper.ThrowIfNotOnUIThread();
 
             VCConfiguration pActCfg = vcProj.ActiveConfiguration; // solution configuration such as "Debug|Win32"
-            var pp = pActCfg.Platform as VCPlatform;
+            var platform = pActCfg.Platform as VCPlatform;
             VCDebugSettings dbgSettings = pActCfg.DebugSettings as VCDebugSettings;
             var dp = new DebugParams();
 
@@ -451,14 +451,14 @@ namespace VMDebugHelperVSIX2017
             dp.appWorkDir = pActCfg.Evaluate(dbgSettings.WorkingDirectory);
             dp.appEnv = pActCfg.Evaluate(dbgSettings.Environment);
 
-            IVsShell info = (ServiceProvider.GetService(typeof(SVsShell)) as IVsShell) ?? throw new ArgumentNullException(nameof(package));
+            IVsShell shell = (ServiceProvider.GetService(typeof(SVsShell)) as IVsShell) ?? throw new ArgumentNullException(nameof(package));
 
             object install_dir;
-            if (ErrorHandler.Succeeded(info.GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out install_dir)))
+            if (ErrorHandler.Succeeded(shell.GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out install_dir)))
             {
                 // The monitor folder is chosen by platform name: "Win32" maps to x86, and every
                 // other platform maps to x64.
-                dp.monitorPath = String.Format("{0}\\Remote Debugger\\{1}\\msvsmon.exe", install_dir, pp.Name == "Win32" ? "x86" : "x64");
+                dp.monitorPath = String.Format("{0}\\Remote Debugger\\{1}\\msvsmon.exe", install_dir, platform.Name == "Win32" ? "x86" : "x64");
                 // If the install directory is unavailable, monitorPath and monitorArgs remain
                 // null.
                 dp.monitorArgs = "/nowowwarn";

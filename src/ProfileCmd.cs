@@ -510,19 +510,19 @@ namespace VMDebugHelperVSIX2017
             dp.appWorkDir = pActCfg.Evaluate(dbgSettings.WorkingDirectory);
             dp.appEnv = pActCfg.Evaluate(dbgSettings.Environment);
 
-            IVsShell info = ServiceProvider.GetService(typeof(SVsShell)) as IVsShell ?? throw new ArgumentNullException(nameof(package));
+            IVsShell shell = ServiceProvider.GetService(typeof(SVsShell)) as IVsShell ?? throw new ArgumentNullException(nameof(package));
 
-            object edition, prev, platform, dir;
-            info.GetProperty(-9021, out edition);
-            info.GetProperty(-9030, out prev);
-            info.GetProperty(-9000, out platform);
+            object appDataDir, projDir, startupDir, dir;
+            shell.GetProperty((int)__VSSPROPID.VSSPROPID_AppDataDir, out appDataDir);
+            shell.GetProperty((int)__VSSPROPID.VSSPROPID_VisualStudioProjDir, out projDir);
+            shell.GetProperty((int)__VSSPROPID.VSSPROPID_StartupDir, out startupDir);
             // The install directory's grandparent is used, and the collector folder sits under its
             // Team Tools directory. monitorPath stays null if the property call fails.
-            if (ErrorHandler.Succeeded(info.GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out dir)))
+            if (ErrorHandler.Succeeded(shell.GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out dir)))
             {
-                DirectoryInfo di = new DirectoryInfo((dir as string));
-                var gg = di.Parent.Parent;
-                dp.monitorPath = String.Format("{0}\\Team Tools\\DiagnosticsHub\\Collector\\", gg.FullName);
+                DirectoryInfo di = new DirectoryInfo(dir as string);
+                var installRoot = di.Parent.Parent;
+                dp.monitorPath = String.Format("{0}\\Team Tools\\DiagnosticsHub\\Collector\\", installRoot.FullName);
                 // monitorArgs is empty for profiling, unlike the "/nowowwarn" passed for
                 // debugging.
                 dp.monitorArgs = "";
