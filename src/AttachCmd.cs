@@ -202,7 +202,7 @@ namespace VMDebugHelperVSIX2017
 
             // The size comes from info.cbSize, so the caller has to set cbSize to the marshalled
             // size of the struct before calling.
-            IntPtr pDebugInfo = Marshal.AllocCoTaskMem((int)(info.cbSize));
+            IntPtr pDebugInfo = Marshal.AllocCoTaskMem((int)info.cbSize);
             Marshal.StructureToPtr(info, pDebugInfo, false);
 
             try
@@ -285,13 +285,12 @@ namespace VMDebugHelperVSIX2017
                 IVsDebugger2 dbg = (ServiceProvider.GetService(typeof(SVsShellDebugger)) as IVsDebugger2) ?? throw new ArgumentNullException(nameof(package));
 
                 VsDebugTargetInfo2 di = new VsDebugTargetInfo2();
-                di.dlo = 1;
+                di.dlo = (uint)DEBUG_LAUNCH_OPERATION.DLO_CreateProcess;
                 di.bstrExe = appPath;
                 di.bstrCurDir = appWorkDir;
                 di.bstrArg = appArgs;
                 di.bstrEnv = appEnv;
                 di.bstrRemoteMachine = ip;
-                // 160 is the flag combination given in the trailing note.
                 di.LaunchFlags = 160; // start w/o debugging + don't kill intermediate cmd.exe
                 di.guidLaunchDebugEngine = VSConstants.DebugEnginesGuids.NativeOnly_guid;
                 // cbSize is set after all fields because launchDebugger allocates exactly this
