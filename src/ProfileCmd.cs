@@ -280,24 +280,23 @@ namespace VMDebugHelperVSIX2017
 
         private string buildProfileCmd(DebugParams dp)
         {
-            return (string.Format("_VSDIAGNOSTICS_"));
+            return "_VSDIAGNOSTICS_";
         }
 
         private string buildProfileStartArgs(DebugParams dp)
         {
-                // The format gives, for example, start 100 /launch:"<appPath>" /launchArgs:"<appArgs>"
-                // /loadAgent:…, where 100 is sessionId; /launchArgs is left out when there are none.
-                return (string.Format(
-                "start {0} /launch:\"{1}\"{2} /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll"
-                    , sessionId, dp.appPath, string.IsNullOrEmpty(dp.appArgs) ? "" : " /launchArgs:\"" + dp.appArgs.Replace("\"", "\\\"") + "\"")
-                );
+            // The format gives, for example, start 100 /launch:"<appPath>" /launchArgs:"<appArgs>"
+            // /loadAgent:…, where 100 is sessionId; /launchArgs is left out when there are none.
+            return string.Format(
+                "start {0} /launch:\"{1}\"{2} /loadAgent:4EA90761-2248-496C-B854-3C0399A591A4;DiagnosticsHub.CpuAgent.dll",
+                sessionId, dp.appPath, string.IsNullOrEmpty(dp.appArgs) ? "" : " /launchArgs:\"" + dp.appArgs.Replace("\"", "\\\"") + "\"");
         }
 
         private string buildProfileStopArgs(DebugParams dp)
         {
             // Output goes to <appWorkDir>\diagsession, for example stop 100
             // /output:"C:\w\diagsession" when appWorkDir is C:\w.
-            return (string.Format("stop {0} /output:\"{1}\\diagsession\"", sessionId, dp.appWorkDir));
+            return string.Format("stop {0} /output:\"{1}\\diagsession\"", sessionId, dp.appWorkDir);
         }
 
         private void stopProfiling()
