@@ -82,8 +82,7 @@ namespace VMDebugHelperVSIX2017
         public delegate void KillProcessCallback(int status);
 
         /// <summary>
-        /// Presumably has to run before the other calls so the native side is ready; it is shown
-        /// here only as a plain forward.
+        /// Runs before the other calls, so that the native side is ready.
         /// </summary>
         public static void InitHandlers()
         {
